@@ -429,7 +429,7 @@ public static class SnapshotEngine
     /// the check ever follows a reparse point — that refusal is the product's safety boundary
     /// (spec §3.2.1, §3.2.5). <paramref name="skipped"/> collects what the walk left behind.
     /// </summary>
-    public static IEnumerable<string> WalkFiles(string root, List<string>? skipped)
+    public static IEnumerable<string> WalkFiles(string root, List<string>? skipped = null)
     {
         // Enumeration is one level at a time, with an explicit stack, so every entry's reparse
         // attribute is tested before the walk descends into it. Popping the stack
