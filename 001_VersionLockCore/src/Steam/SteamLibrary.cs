@@ -3,6 +3,7 @@
  * steamapps/libraryfolders.vdf, the app manifests (appmanifest_*.acf) in each library, the depot
  * downloads of Steam's console and the depot manifests it caches. Nothing here writes.
  */
+using System.Diagnostics;
 using System.Globalization;
 
 namespace VersionLock.Core.Steam;
@@ -104,6 +105,14 @@ public sealed class SteamLibrary
     {
         var path = Path.Combine(Root, "depotcache", $"{depotId}_{manifestId}.manifest");
         return File.Exists(path) ? path : null;
+    }
+
+    /// <summary>True while a process named steam runs.</summary>
+    public static bool IsSteamRunning()
+    {
+        var processes = Process.GetProcessesByName("steam");
+        foreach (var p in processes) p.Dispose();
+        return processes.Length > 0;
     }
 
     private static long Number(string? text) =>
