@@ -614,7 +614,7 @@ public partial class DowngradeWindow : Window
     /// A null click lets the caller attach a handler later, as the copy button does. The right
     /// margin spaces buttons placed in one row.
     /// </summary>
-    private Button Btn(string text, RoutedEventHandler? click, string? style = null)
+    private Button Btn(string text, RoutedEventHandler? click = null, string? style = null)
     {
         var b = new Button { Content = text, Margin = new Thickness(0, 0, 8, 0) };
         if (style != null)

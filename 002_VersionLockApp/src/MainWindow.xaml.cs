@@ -127,7 +127,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         // The checks are never cancelled. A null result skips both the log line and the redraw.
         var result = await check(CancellationToken.None);
-        if (result?.Outcome == LicenseOutcome.Revoked)
+        if (result?.Outcome == LicenseOutcome.Invalid)
             _services.Log.Write("License no longer valid: " + result.Message);
 
         // Redraws so the plan badge, buttons and rows reflect whatever the check changed.
@@ -523,4 +523,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private void OnChanged([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+}
+
+/// <summary>The display tones of the main window's chips and lines.</summary>
+public enum Tone
+{
+    Muted,
+    Ok,
+    Info,
+    Warn,
 }

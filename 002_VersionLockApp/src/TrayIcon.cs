@@ -67,12 +67,12 @@ public sealed class TrayIcon : IDisposable
             {
                 var title = e.Kind switch
                 {
-                    WatchEventKind.Snapshot => "Snapshot taken",
-                    WatchEventKind.Failure => "Snapshot failed",
+                    WatchEventKind.SnapshotTaken => "Snapshot taken",
+                    WatchEventKind.SnapshotFailed => "Snapshot failed",
                     _ => "Game updated",
                 };
                 // Every kind except Snapshot, game updates included, uses the warning icon.
-                Show(title, e.Message, warning: e.Kind != WatchEventKind.Snapshot);
+                Show(title, e.Message, warning: e.Kind != WatchEventKind.SnapshotTaken);
                 window.Refresh();
             });
         };
