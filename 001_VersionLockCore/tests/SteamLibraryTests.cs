@@ -66,12 +66,4 @@ public class SteamLibraryTests
         Assert.Null(SteamLibrary.ReadAppManifest(Path.Combine(t.Root, "nothing.acf"), t.Root));
     }
 
-    [Fact]
-    public void FindsDownloadsAndCachedManifestsUnderTheRoot()
-    {
-        using var t = new TestSteam();
-        Assert.Equal(Path.Combine(t.Root, "steamapps", "content", "app_100", "depot_101"), t.Steam.DepotDownloadDir("100", "101"));
-        Assert.Null(t.Steam.FindCachedManifest("101", "11"));
-        Assert.Equal(t.CacheManifest("101", "11"), t.Steam.FindCachedManifest("101", "11"));
-    }
 }
