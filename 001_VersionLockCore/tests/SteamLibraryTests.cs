@@ -65,5 +65,4 @@ public class SteamLibraryTests
         Assert.Equal([new InstalledDepot("101", "11", 100, null), new InstalledDepot("102", "22", 100, "150")], app.Depots);
         Assert.Null(SteamLibrary.ReadAppManifest(Path.Combine(t.Root, "nothing.acf"), t.Root));
     }
-
 }
