@@ -35,13 +35,17 @@ public readonly record struct FileIdentity(ulong Volume, ulong FileId, long Size
     };
 
     /// <summary>The same file on disk, whatever its content now.</summary>
-    public bool IsSameFile(StoredIdentity stored) =>
-        stored.Volume == Volume.ToString(CultureInfo.InvariantCulture)
-        && stored.FileId == FileId.ToString(CultureInfo.InvariantCulture);
+    public bool IsSameFile(StoredIdentity stored)
+    {
+        var mine = ToStored();
+        return stored.Volume == mine.Volume && stored.FileId == mine.FileId;
+    }
 
-    public bool HasSameStamp(StoredIdentity stored) =>
-        stored.Size == Size.ToString(CultureInfo.InvariantCulture)
-        && stored.LastWrite == LastWriteTicks.ToString(CultureInfo.InvariantCulture);
+    public bool HasSameStamp(StoredIdentity stored)
+    {
+        var mine = ToStored();
+        return stored.Size == mine.Size && stored.LastWrite == mine.LastWrite;
+    }
 
     public bool Matches(StoredIdentity stored) => IsSameFile(stored) && HasSameStamp(stored);
 }
