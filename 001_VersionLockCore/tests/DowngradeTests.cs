@@ -78,9 +78,12 @@ public class DowngradeTests
         TestSteam.WriteFile(app.InstallDir, "Data/keep.esp", "mod");
         TestSteam.WriteFile(t.Steam.DepotDownloadDir("7", "101"), "game.exe", "old");
         TestSteam.WriteFile(t.Steam.DepotDownloadDir("7", "101"), "old.dll", "lib");
+        // A folder that a rule names and the depot lays files into stays.
+        TestSteam.WriteFile(app.InstallDir, "Scripts/main.pex", "new script");
+        TestSteam.WriteFile(t.Steam.DepotDownloadDir("7", "101"), "Scripts/main.pex", "script");
 
-        var plan = DepotInstaller.Plan(t.Steam, "7", app.InstallDir, Old.DepotsFor(app.Depots), Old.Cleanup);
-        Assert.Equal((2, 1, 6L), (plan.Files.Count, plan.Replacing, plan.Bytes));
+        var plan = DepotInstaller.Plan(t.Steam, "7", app.InstallDir, Old.DepotsFor(app.Depots), [.. Old.Cleanup, new("Scripts", "Scripts")]);
+        Assert.Equal((3, 2, 12L), (plan.Files.Count, plan.Replacing, plan.Bytes));
         Assert.Equal([Path.Combine("Data", "new_1.pak")], plan.Cleanup);
 
         var quarantine = t.Store.NewQuarantineDir(app, "downgrade to 1.0");
@@ -89,6 +92,7 @@ public class DowngradeTests
         Assert.Equal("old", File.ReadAllText(Path.Combine(app.InstallDir, "game.exe")));
         Assert.Equal("lib", File.ReadAllText(Path.Combine(app.InstallDir, "old.dll")));
         Assert.Equal("mod", File.ReadAllText(Path.Combine(app.InstallDir, "Data", "keep.esp")));
+        Assert.Equal("script", File.ReadAllText(Path.Combine(app.InstallDir, "Scripts", "main.pex")));
         Assert.False(File.Exists(Path.Combine(app.InstallDir, "Data", "new_1.pak")));
         Assert.Equal("new exe", File.ReadAllText(Path.Combine(quarantine, "files", "game.exe")));
         Assert.True(File.Exists(Path.Combine(quarantine, "files", "Data", "new_1.pak")));

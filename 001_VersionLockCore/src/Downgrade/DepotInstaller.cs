@@ -2,9 +2,10 @@
  * Verifies downloaded depots, plans a downgrade from them and carries it out. CheckDownload only
  * stats files against a cached manifest and never reads or hashes them. Plan merges every depot's
  * tree into one map of relative paths, checks it against the install folder and drops cleanup
- * matches the depots will lay back down. Apply consumes that plan: it quarantines each existing
- * target before copying, then clears the plan's cleanup paths through QuarantineCleanup, and
- * writes a JSON log through WriteLog even when it fails partway.
+ * matches the depots will lay back down, files or folders they lay files into. Apply consumes
+ * that plan: it quarantines each existing target before copying, then clears the plan's cleanup
+ * paths through QuarantineCleanup, and writes a JSON log through WriteLog even when it fails
+ * partway.
  */
 using System.IO;
 using System.Text.Json;
@@ -93,10 +94,16 @@ public static class DepotInstaller
         // existing file; a folder at that path counts as false.
         foreach (var (rel, src) in sources.OrderBy(s => s.Key, StringComparer.OrdinalIgnoreCase))
             plan.Files.Add(new(src, rel, new FileInfo(src).Length, File.Exists(Path.Combine(installDir, rel))));
-        // Whatever a rule names that the depots aren't about to lay back down is scaffolding the last
-        // update brought along and the new ones won't put back.
+        // Whatever a rule names that the depots aren't about to lay back down, as a file or into a
+        // folder, is scaffolding the last update brought along and the new ones won't put back. The
+        // path is normalised first, so a rule written with '/' meets the depots' own separators.
         foreach (var rule in cleanup)
-            plan.Cleanup.AddRange(ResolveCleanup(installDir, rule).Where(rel => !sources.ContainsKey(rel)));
+            plan.Cleanup.AddRange(ResolveCleanup(installDir, rule).Where(rel =>
+            {
+                var own = Path.GetRelativePath(installDir, Path.Combine(installDir, rel));
+                return !sources.Keys.Any(s => s.Equals(own, StringComparison.OrdinalIgnoreCase)
+                    || s.StartsWith(own + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+            }));
         // A path matched by two rules appears twice in Cleanup; the second pass finds nothing and
         // skips it.
         return plan;

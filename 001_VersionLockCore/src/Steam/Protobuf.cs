@@ -76,7 +76,7 @@ internal static class Protobuf
 
     private static void Need(ReadOnlySpan<byte> span, int pos, int count)
     {
-        if (count < 0 || pos + count > span.Length)
+        if (count < 0 || count > span.Length - pos)
             throw new InvalidDataException("Protobuf data ends early");
     }
 }
