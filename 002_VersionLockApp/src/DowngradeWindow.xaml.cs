@@ -65,11 +65,11 @@ public partial class DowngradeWindow : Window
         var installed = _game.MatchInstalled(_app);
         var installedVersion = _game.ReadInstalledVersion(_app.InstallDir);
         // A readable installed version wins; otherwise games that hold with a branch name the
-        // branch, with a null BetaKey meaning Steam's default branch, and every other game shows
-        // only the build id.
+        // branch, with a null or empty BetaKey meaning Steam's default branch, and every other game
+        // shows only the build id.
         Current.Text = installedVersion != null ? $"You're on version {installedVersion} (Steam build {_app.BuildId})."
             : _game.HoldsWithBranch
-                ? $"You're on {(_app.BetaKey != null ? "the Steam branch " + _app.BetaKey : "Steam's default branch")} (build {_app.BuildId})."
+                ? $"You're on {(!string.IsNullOrEmpty(_app.BetaKey) ? "the Steam branch " + _app.BetaKey : "Steam's default branch")} (build {_app.BuildId})."
                 : $"Steam build {_app.BuildId}.";
 
         RadioButton? recommended = null;
@@ -411,7 +411,7 @@ public partial class DowngradeWindow : Window
             // A null BetaKey and an empty Branch both become "", so being on the default branch
             // counts as a match for a reset version; case is ignored.
             var current = string.Equals(_app.BetaKey ?? "", v.Branch ?? "", StringComparison.OrdinalIgnoreCase);
-            branchStatus.Text = $"{(current ? "✓  " : "")}Steam says this game is on {(_app.BetaKey != null ? "the branch " + _app.BetaKey : "the default branch")}.";
+            branchStatus.Text = $"{(current ? "✓  " : "")}Steam says this game is on {(!string.IsNullOrEmpty(_app.BetaKey) ? "the branch " + _app.BetaKey : "the default branch")}.";
             branchStatus.Foreground = Res<Brush>(current ? "Ok" : "Muted");
         }
 

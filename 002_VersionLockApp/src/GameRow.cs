@@ -97,7 +97,7 @@ public sealed class GameRow : INotifyPropertyChanged
         // Read once and reused for both the version chip and the supported-version check below.
         var loaderVersion = Game?.ReadInstalledVersion(App.InstallDir);
         if (loaderVersion is not null) Chips.Add(new Chip($"Version {loaderVersion}", Tone.Info));
-        if (Game?.HoldsWithBranch == true) Chips.Add(App.BetaKey is null
+        if (Game?.HoldsWithBranch == true) Chips.Add(string.IsNullOrEmpty(App.BetaKey)
             ? new Chip("Default branch", Tone.Muted)
             : new Chip($"Branch {App.BetaKey}", Tone.Ok));
         Chips.Add(App.IsHeldUntilLaunch

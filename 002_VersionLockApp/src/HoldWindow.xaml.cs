@@ -44,7 +44,9 @@ public partial class HoldWindow : Window
             // Both paths are set only for games with a loader, and OnApply skips the shortcut
             // while either is null.
             _launchExe = Path.Combine(_app.InstallDir, loader.LaunchExe);
-            _shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), $"{_app.Name} ({loader.Name}).lnk");
+            // Characters a file name can't hold (the colon in many game names) are dropped.
+            _shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                string.Concat($"{_app.Name} ({loader.Name}).lnk".Split(Path.GetInvalidFileNameChars())));
             // Direct means the loader's launch exe path ends with the game's own exe name, so the
             // title says the game starts itself rather than going through the loader.
             var direct = loader.LaunchExe.EndsWith(row.Game!.Exe, StringComparison.OrdinalIgnoreCase);
@@ -79,7 +81,7 @@ public partial class HoldWindow : Window
         if (row.Game?.HoldsWithBranch == true)
         {
             BranchNote.Visibility = Visibility.Visible;
-            BranchText.Text = _app.BetaKey is not null
+            BranchText.Text = !string.IsNullOrEmpty(_app.BetaKey)
                 ? $"{_app.Name} is on the Steam branch {_app.BetaKey}. Steam never updates a branch build, so it's already held. These steps add a second safety net."
                 : $"{_app.Name} holds best on one of its old Steam branches, because Steam never updates a branch build. The downgrade guide shows which branch matches your mods.";
         }
@@ -126,9 +128,9 @@ public partial class HoldWindow : Window
 
     private void OnDowngrade(object s, RoutedEventArgs e)
     {
-        // The downgrade dialog takes this window's owner, or this window if it has none, before
-        // this one closes, and then shows modally.
-        var w = new DowngradeWindow(_services, _row) { Owner = Owner ?? this };
+        // The downgrade dialog takes this window's owner, if it has one, before this one closes,
+        // and then shows modally. Owned by this window, it would close along with it.
+        var w = new DowngradeWindow(_services, _row) { Owner = Owner };
         Close();
         w.ShowDialog();
     }

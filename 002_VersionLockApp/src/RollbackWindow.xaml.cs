@@ -251,9 +251,9 @@ public partial class RollbackWindow : Window
 
     private void OnGuide(object sender, RoutedEventArgs e)
     {
-        // The guide takes this window's owner, or this window when it has none, and is shown
-        // modally after this window closes.
-        var guide = new DowngradeWindow(_services, _row) { Owner = Owner ?? this };
+        // The guide takes this window's owner, if it has one, and is shown modally after this
+        // window closes. Owned by this window, it would close along with it.
+        var guide = new DowngradeWindow(_services, _row) { Owner = Owner };
         Close();
         guide.ShowDialog();
     }

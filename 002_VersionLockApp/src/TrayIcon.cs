@@ -29,8 +29,8 @@ public sealed class TrayIcon : IDisposable
         _services = services;
 
         // The icon comes from the application's packed resource, sized to the system small-icon
-        // size.
-        Stream stream = Application.GetResourceStream(
+        // size. The icon reads the stream whole, so the stream is released when this ends.
+        using Stream stream = Application.GetResourceStream(
             new Uri("pack://application:,,,/Assets/VersionLock.ico")).Stream;
         _icon = new WinForms.NotifyIcon
         {
@@ -88,6 +88,9 @@ public sealed class TrayIcon : IDisposable
     public void Dispose()
     {
         _icon.Visible = false;
+        // The icon doesn't release its image or its menu itself.
+        _icon.Icon?.Dispose();
+        _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
     }
 }
