@@ -538,7 +538,7 @@ public partial class DowngradeWindow : Window
             Para("•  " + line);
         }
 
-        var buttons = new System.Collections.Generic.List<UIElement>();
+        var buttons = new List<UIElement>();
         if (v.FrameworkUrl != null)
         {
             buttons.Add(Btn("Get " + v.Framework, (_, _) => AppServices.Open(v.FrameworkUrl!)));
@@ -556,7 +556,7 @@ public partial class DowngradeWindow : Window
         var live = SteamLibrary.ReadAppManifest(_app.ManifestPath, _app.LibraryPath) ?? _app;
         // If any bit of this mask is set in StateFlags, Steam is treated as busy with the app and
         // the step is blocked.
-        if ((live.StateFlags & 0x700100) != 0)
+        if ((live.StateFlags & (SteamConstants.FlagUpdateRunning | SteamConstants.FlagDownloading | SteamConstants.FlagStaging | SteamConstants.FlagCommitting)) != 0)
         {
             return "Steam is updating this game right now. Let it finish or pause it first.";
         }

@@ -98,8 +98,8 @@ public partial class HoldWindow : Window
     /// A checked LaunchOnly box maps to 1 and an unchecked one to 0; an unknown current behavior
     /// counts as 0.
     /// </summary>
-    private int WantedBehavior => LaunchOnly.IsChecked == true ? 1 : 0;
-    private bool BehaviorChanges => WantedBehavior != (_app.AutoUpdateBehavior ?? 0);
+    private int WantedBehavior => LaunchOnly.IsChecked == true ? SteamConstants.UpdateOnLaunch : SteamConstants.AlwaysUpdate;
+    private bool BehaviorChanges => WantedBehavior != (_app.AutoUpdateBehavior ?? SteamConstants.AlwaysUpdate);
 
     private void UpdateState()
     {

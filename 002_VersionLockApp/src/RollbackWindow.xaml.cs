@@ -12,6 +12,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using VersionLock.Core;
 using VersionLock.Core.Snapshots;
 using VersionLock.Core.Steam;
@@ -56,13 +58,13 @@ public partial class RollbackWindow : Window
         Closing += (_, e) => e.Cancel = _running;
     }
 
-    private async System.Threading.Tasks.Task LoadPlanAsync()
+    private async Task LoadPlanAsync()
     {
         try
         {
             // PlanRollback runs on the thread pool so the window stays responsive, and the await
             // resumes on the UI thread that the control updates below need.
-            _plan = await System.Threading.Tasks.Task.Run(() => _services.Protector.PlanRollback(_row.App, _snapshot));
+            _plan = await Task.Run(() => _services.Protector.PlanRollback(_row.App, _snapshot));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
         {
@@ -90,9 +92,9 @@ public partial class RollbackWindow : Window
         AddStat($"{quarantine:N0}", "to quarantine", "moved aside, never deleted", "Warn");
         AddStat($"{keep:N0}", "kept as they are", "mods and settings", "Ok");
 
-        var accent = (System.Windows.Media.Brush)FindResource("Accent");
-        var warn = (System.Windows.Media.Brush)FindResource("Warn");
-        var muted = (System.Windows.Media.Brush)FindResource("Muted");
+        var accent = (Brush)FindResource("Accent");
+        var warn = (Brush)FindResource("Warn");
+        var muted = (Brush)FindResource("Muted");
         // Ordering by the enum value groups the steps by action in RestoreAction's declaration
         // order. Any action other than Restore or Quarantine is shown as Keep.
         StepList.ItemsSource = plan.Steps.OrderBy(s => s.Action).Select(s => s.Action switch
@@ -121,7 +123,7 @@ public partial class RollbackWindow : Window
             return;
         }
 
-        var notes = new System.Collections.Generic.List<string>
+        var notes = new List<string>
         {
             "Files taken out of the game folder go to a quarantine folder in " + _services.Store.AppDir(_row.App) + ", never the bin.",
             "Steam will still list build " + _row.App.BuildId + ". Keep updates held so it doesn't update the game again.",
@@ -145,26 +147,26 @@ public partial class RollbackWindow : Window
     /// </summary>
     private void AddStat(string number, string label, string sub, string brushKey)
     {
-        var panel = new System.Windows.Controls.StackPanel();
-        panel.Children.Add(new System.Windows.Controls.TextBlock
+        var panel = new StackPanel();
+        panel.Children.Add(new TextBlock
         {
             Text = number,
             FontSize = 22,
             FontWeight = FontWeights.SemiBold,
-            Foreground = (System.Windows.Media.Brush)FindResource(brushKey),
+            Foreground = (Brush)FindResource(brushKey),
         });
-        panel.Children.Add(new System.Windows.Controls.TextBlock { Text = label, FontWeight = FontWeights.SemiBold });
-        panel.Children.Add(new System.Windows.Controls.TextBlock
+        panel.Children.Add(new TextBlock { Text = label, FontWeight = FontWeights.SemiBold });
+        panel.Children.Add(new TextBlock
         {
             Text = sub,
             Style = (Style)FindResource("MutedText"),
             FontSize = 12,
         });
 
-        Stats.Children.Add(new System.Windows.Controls.Border
+        Stats.Children.Add(new Border
         {
             Child = panel,
-            Background = (System.Windows.Media.Brush)FindResource("Surface"),
+            Background = (Brush)FindResource("Surface"),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(14, 10, 14, 10),
             Margin = new Thickness(0, 0, 10, 8),
@@ -207,7 +209,7 @@ public partial class RollbackWindow : Window
 
         try
         {
-            var record = await System.Threading.Tasks.Task.Run(() =>
+            var record = await Task.Run(() =>
                 _services.Protector.ApplyRollback(_row.App, _plan, progress, CancellationToken.None));
 
             _quarantineDir = record.QuarantineDir;
@@ -225,7 +227,7 @@ public partial class RollbackWindow : Window
             SubHeading.Text = "The rollback stopped partway.";
             ProgressText.Text = ex.Message + " What was done is saved, so you can preview and try again. Nothing was deleted.";
             ProgressText.TextWrapping = TextWrapping.Wrap;
-            ProgressText.Foreground = (System.Windows.Media.Brush)FindResource("Danger");
+            ProgressText.Foreground = (Brush)FindResource("Danger");
             CancelButton.Content = "Close";
         }
         finally
@@ -242,7 +244,7 @@ public partial class RollbackWindow : Window
         // when the read returns null.
         var current = SteamLibrary.ReadAppManifest(_row.App.ManifestPath, _row.App.LibraryPath) ?? _row.App;
         // Refuses if any bit of this mask is set in StateFlags.
-        if ((current.StateFlags & 0x700100L) != 0) return "Steam is updating this game right now. Pause the download in Steam, or let it finish, then roll back.";
+        if ((current.StateFlags & (SteamConstants.FlagUpdateRunning | SteamConstants.FlagDownloading | SteamConstants.FlagStaging | SteamConstants.FlagCommitting)) != 0) return "Steam is updating this game right now. Pause the download in Steam, or let it finish, then roll back.";
         // Matches running processes by executable name without its extension, so any process with
         // that name counts.
         if (_row.Game != null && Process.GetProcessesByName(Path.GetFileNameWithoutExtension(_row.Game.Exe)).Length != 0) return $"{_row.Name} is running. Close the game first.";
@@ -266,5 +268,5 @@ public partial class RollbackWindow : Window
     /// <summary>
     /// One row of the step list, carrying the fields the item template binds.
     /// </summary>
-    public sealed record StepView(string Label, System.Windows.Media.Brush Brush, string Path, string Why);
+    public sealed record StepView(string Label, Brush Brush, string Path, string Why);
 }

@@ -43,12 +43,12 @@ public sealed class RestoreRecord
 }
 
 /// <summary>
-/// The snapshot format (spec §3.2). One durable JSON header plus one file per recorded file,
+/// The snapshot format. One durable JSON header plus one file per recorded file,
 /// placed as a hard link of the file it records — so 200 live files become 200 directory entries
 /// that cost no data, and the "fast copy" is a link operation.
 ///
 /// A snapshot is the *old* version: it is described by the build it came from even when the live
-/// game has since been updated past that build (spec §4.3). That is why the header carries its
+/// game has since been updated past that build. That is why the header carries its
 /// own source BuildId rather than reading the live manifest.
 /// </summary>
 public static class SnapshotEngine
@@ -77,7 +77,7 @@ public static class SnapshotEngine
         if (Directory.Exists(snapshotDir))
         {
             // A header-less folder can only be debris from an interrupted snapshot — no
-            // hand-made folder holds hard links. Never deleted (spec §3.2.6 reflex).
+            // hand-made folder holds hard links. Never deleted.
             Directory.Move(snapshotDir, $"{snapshotDir}.incomplete-{DateTime.Now:yyyyMMdd-HHmmss}");
         }
 
@@ -109,12 +109,12 @@ public static class SnapshotEngine
             catch (IOException) when (identities.Count == 0)
             {
                 // Not even one link: the folders are on different volumes. Say so, instead of
-                // producing a snapshot that cost a full extra copy of the game (spec §3.2.2/Q7).
+                // producing a snapshot that cost a full extra copy of the game.
                 throw;
             }
             catch (IOException)
             {
-                skipped.Add(rel); // locked right now; present on recapture (spec §3.2.1)
+                skipped.Add(rel); // locked right now; present on recapture
                 continue;
             }
 
@@ -141,7 +141,7 @@ public static class SnapshotEngine
     }
 
     // ---------------------------------------------------------------------
-    // Integrity check — Steam's own algorithm (spec §3.2.5)
+    // Integrity check — Steam's own algorithm
     // ---------------------------------------------------------------------
 
     public static CheckResult Check(string snapshotDir) => Check(SnapshotIndex.Load(snapshotDir), snapshotDir);
@@ -169,23 +169,23 @@ public static class SnapshotEngine
                 continue;
             }
 
-            var live2 = FileIdentity.Read(Path.Combine(index.InstallDir, rel));
+            var liveIdentity = FileIdentity.Read(Path.Combine(index.InstallDir, rel));
 
             // The file as a previous Version Lock restore left it wins over the recording, so a
-            // Steam repair cannot bury the quarantined version under a second quarantine
-            // (spec §3.4.2). The original recording is the fallback for every older snapshot.
+            // Steam repair cannot bury the quarantined version under a second quarantine.
+            // The original recording is the fallback for every older snapshot.
             StoredIdentity? restored = null;
             bool wasRestored = index.RestoredFiles is not null
                 && index.RestoredFiles.TryGetValue(rel, out restored);
             var expected = wasRestored ? restored! : recorded;
 
             // Identity is the contract; the stamp is only evidence. A swapped-in file that happens
-            // to share the stamp is still different content (spec §3.2.5).
-            if (!live2.IsSameFile(expected))
+            // to share the stamp is still different content.
+            if (!liveIdentity.IsSameFile(expected))
             {
                 result.Replaced.Add(rel);
             }
-            else if (!live2.HasSameStamp(expected))
+            else if (!liveIdentity.HasSameStamp(expected))
             {
                 if (wasRestored) result.Replaced.Add(rel);   // a repair put different content back
                 else result.EditedInPlace.Add(rel);     // nothing to restore from
@@ -253,7 +253,7 @@ public static class SnapshotEngine
     }
 
     // ---------------------------------------------------------------------
-    // Planning (spec §3.3.4) — computed once, then previewed and applied
+    // Planning — computed once, then previewed and applied
     // ---------------------------------------------------------------------
 
     /// <param name="steamFileNames">
@@ -329,7 +329,7 @@ public static class SnapshotEngine
         }
 
         // Recomputed rather than replayed — a file may have changed since the preview, and the
-        // game folder has to be what the snapshot says it was, not what the plan says (spec §3.3.4).
+        // game folder has to be what the snapshot says it was, not what the plan says.
         RestorePlan fresh = PlanRestore(plan.SnapshotDir, plan.SteamFileNames);
         // SameSteps compares only action and path; a change in size or reason alone does not stop
         // the rollback.
@@ -367,7 +367,7 @@ public static class SnapshotEngine
                 string livePath = Path.Combine(plan.InstallDir, step.RelativePath);
                 progress?.Report(new RestoreProgress(i, steps.Count, step.RelativePath));
 
-                // Every replaced version is quarantined, never deleted (spec §3.3.6 / §7.4).
+                // Every replaced version is quarantined, never deleted.
                 if (File.Exists(livePath))
                 {
                     string destination = MoveToQuarantine(livePath, quarantineDir, step.RelativePath);
@@ -426,8 +426,8 @@ public static class SnapshotEngine
 
     /// <summary>
     /// Every file under <paramref name="root"/>, relative, depth-first. Neither the snapshot nor
-    /// the check ever follows a reparse point — that refusal is the product's safety boundary
-    /// (spec §3.2.1, §3.2.5). <paramref name="skipped"/> collects what the walk left behind.
+    /// the check ever follows a reparse point — that refusal is the product's safety boundary.
+    /// <paramref name="skipped"/> collects what the walk left behind.
     /// </summary>
     public static IEnumerable<string> WalkFiles(string root, List<string>? skipped = null)
     {

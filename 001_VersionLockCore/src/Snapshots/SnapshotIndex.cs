@@ -11,10 +11,10 @@ using System.Text.Json.Serialization;
 namespace VersionLock.Core.Snapshots;
 
 /// <summary>
-/// The durable header of a snapshot folder: <c>snapshot.json</c> (schema in Values/file-formats.md).
+/// The durable header of a snapshot folder: <c>snapshot.json</c>.
 ///
 /// The restore planner never compares by file name alone: identity decides and the stamps are
-/// only evidence (spec §3.2.5).
+/// only evidence.
 /// </summary>
 public sealed class SnapshotIndex
 {
@@ -26,7 +26,7 @@ public sealed class SnapshotIndex
 
     /// <summary>
     /// The build the snapshot files belong to — the <i>old</i> version. The live game may already
-    /// have been updated past it (spec §4.3), so this is the source of the snapshot, not its label
+    /// have been updated past it, so this is the source of the snapshot, not its label
     /// for the live game.
     /// </summary>
     [JsonPropertyName("buildId")] public string BuildId { get; set; }
@@ -53,7 +53,7 @@ public sealed class SnapshotIndex
     [JsonPropertyName("totalBytes")]
     public long? TotalBytes { get; set; }
 
-    /// <summary>Relative path → identity as recorded (spec §3.2.5).</summary>
+    /// <summary>Relative path → identity as recorded.</summary>
     [JsonPropertyName("files")] public Dictionary<string, StoredIdentity> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Relative paths re-pointed at a file that was <i>under management already</i>: a
@@ -63,7 +63,7 @@ public sealed class SnapshotIndex
     public Dictionary<string, StoredIdentity>? RestoredFiles { get; set; }
 
     /// <summary>Relative paths that could not be linked because they were locked or were reparse
-    /// points. The check does not report them as added (spec §3.2.1).</summary>
+    /// points. The check does not report them as added.</summary>
     [JsonPropertyName("skipped")]
     public List<string>? Skipped { get; set; }
 
@@ -107,7 +107,7 @@ public sealed class SnapshotIndex
     };
 
     /// <summary>Written last, through a temp file and a rename, so a snapshot folder without a
-    /// header is recognizably incomplete (spec §3.2.6).</summary>
+    /// header is recognizably incomplete.</summary>
     public void Save(string snapshotDir)
     {
         string path = Path.Combine(snapshotDir, FileName);

@@ -1,6 +1,6 @@
 namespace VersionLock.Core.Snapshots;
 
-/// <summary>One snapshot row on the Versions screen (spec §5.4). Built by the caller from what it
+/// <summary>One snapshot row on the Versions screen. Built by the caller from what it
 /// found on disk; carries no file list — that lives in snapshot.json, on demand.</summary>
 /// <param name="Dir">Full path to the snapshot folder.</param>
 public sealed record SnapshotInfo(

@@ -77,7 +77,7 @@ public sealed class SnapshotStore
             // Skips quarantine, manifest-backups and any other non-numeric name before touching
             // the disk for snapshot.json.
             if (!name.All(char.IsAsciiDigit)) continue;
-            if (!File.Exists(Path.Combine(dir, "snapshot.json"))) continue;
+            if (!File.Exists(Path.Combine(dir, SnapshotIndex.FileName))) continue;
             // A folder whose snapshot.json won't read is left out quietly rather than failing the
             // whole list.
             if (ReadInfo(dir) is { } info) found.Add(info);
@@ -94,7 +94,7 @@ public sealed class SnapshotStore
         // caller.
         try
         {
-            using var stream = File.OpenRead(Path.Combine(snapshotDir, "snapshot.json"));
+            using var stream = File.OpenRead(Path.Combine(snapshotDir, SnapshotIndex.FileName));
             var header = JsonSerializer.Deserialize<Header>(stream);
             if (header is null) return null;
             // A missing buildId falls back to the folder name, and an unparsable created date
